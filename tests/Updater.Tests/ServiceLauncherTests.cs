@@ -147,7 +147,7 @@ namespace Updater.Tests
             var server = new HttpListener();
             server.Prefixes.Add($"http://127.0.0.1:{port}/");
             server.Start();
-            Task.Run(() =>
+            _ = Task.Run(() =>
             {
                 while (server.IsListening)
                 {

@@ -4,6 +4,9 @@ using Launcher;
 using Microsoft.Win32;
 using Xunit;
 
+// gTextManager es estático y ServiceLauncher lo lee mientras descarga.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Updater.Tests
 {
     public class TextsTests
