@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -53,10 +52,8 @@ namespace Updater.Tests
         [Fact]
         public void GetFileHashGivesUpperCaseHexWithoutDashes()
         {
-            byte[] content = { 1, 2, 3 };
-            string path = TempFile(content);
-            string expected = string.Concat(SHA256.Create().ComputeHash(content).Select(b => b.ToString("X2")));
-            Assert.Equal(expected, launcher.GetFileHash(path));
+            string path = TempFile(new byte[] { (byte)'a', (byte)'b', (byte)'c' });
+            Assert.Equal("BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD", launcher.GetFileHash(path));
             File.Delete(path);
         }
 
