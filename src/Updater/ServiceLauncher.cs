@@ -64,7 +64,8 @@ namespace Updater
         {
             try
             {
-                connecthttp.DefaultRequestHeaders.UserAgent.ParseAdd("MU-Launcher");
+                if (connecthttp.DefaultRequestHeaders.UserAgent.Count == 0)
+                    connecthttp.DefaultRequestHeaders.UserAgent.ParseAdd("MU-Launcher");
                 return await connecthttp.GetStringAsync(url);
             }
             catch (HttpRequestException ex)
@@ -233,7 +234,7 @@ namespace Updater
                 if (!VerifyFileHash(zipPath, expectedHash, txt))
                 {
                     try { File.Delete(zipPath); } catch { }
-                    return;
+                    throw new InvalidDataException("Hash SHA256 no coincide: " + url);
                 }
 
                 ExtractZipWithOverwrite(zipPath, AppDomain.CurrentDomain.BaseDirectory);
@@ -244,6 +245,7 @@ namespace Updater
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {

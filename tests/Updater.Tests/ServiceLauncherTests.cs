@@ -70,7 +70,7 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public async Task LocalVersionIsReadFromVersionDat()
+        public async Task LocalVersionIsReadFromVersionDatAndKeptWhenAPatchFails()
         {
             string versionFile = Path.Combine(launcher.GlobalPath, "version.dat");
             File.Delete(versionFile);
@@ -78,6 +78,10 @@ namespace Updater.Tests
             {
                 Assert.Equal("0.0.0", await Call("GetLocalVersion"));
                 await Call("SetLocalVersion", "1.0.7");
+                Assert.Equal("1.0.7", await Call("GetLocalVersion"));
+
+                // Sin red (o sin ese release) la descarga del parche falla y el fallo debe llegar al llamador.
+                await Assert.ThrowsAnyAsync<Exception>(() => Call("DownloadAndApplyPatch", "1.0.8", "", new Progress<double>(), new Lines()));
                 Assert.Equal("1.0.7", await Call("GetLocalVersion"));
             }
             finally
