@@ -13,7 +13,7 @@ namespace Updater
 {
     public class ServiceLauncher
     {
-        private static readonly HttpClient connecthttp = new HttpClient();
+        private static readonly HttpClient httpClient = new HttpClient();
 
         public LauncherConfig config { get; private set; }
         public string GlobalPath { get; private set; }
@@ -64,9 +64,9 @@ namespace Updater
         {
             try
             {
-                if (connecthttp.DefaultRequestHeaders.UserAgent.Count == 0)
-                    connecthttp.DefaultRequestHeaders.UserAgent.ParseAdd("MU-Launcher");
-                return await connecthttp.GetStringAsync(url);
+                if (httpClient.DefaultRequestHeaders.UserAgent.Count == 0)
+                    httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("MU-Launcher");
+                return await httpClient.GetStringAsync(url);
             }
             catch (HttpRequestException ex)
             {
@@ -137,7 +137,7 @@ namespace Updater
             IProgress<double> progress,
             IProgress<string> text)
         {
-            using (var response = await connecthttp.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
+            using (var response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
             {
                 response.EnsureSuccessStatusCode();
 
@@ -303,7 +303,7 @@ namespace Updater
             if (existingLength > 0)
                 request.Headers.Range = new RangeHeaderValue(existingLength, null);
 
-            using (var response = await connecthttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
+            using (var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
             {
                 if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                 {
