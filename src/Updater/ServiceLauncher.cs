@@ -243,10 +243,6 @@ namespace Updater
                 SetLocalVersion(version);
                 txt.Report(gTextManager.Get(43));
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 if (File.Exists(zipPath)) File.Delete(zipPath);
