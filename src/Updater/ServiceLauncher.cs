@@ -20,7 +20,7 @@ namespace Updater
         
         public ServiceLauncher()
         {
-            GlobalPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Launcher");
+            GlobalPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Launcher");
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             config = new LauncherConfig
