@@ -33,10 +33,10 @@ namespace Updater
                     PercentText.Text = $"{v:F0}%";
                 });
 
-                var lblProg = new Progress<string>(t => StatusText.Text = t);
+                var statusProgress = new Progress<string>(t => StatusText.Text = t);
 
                 
-                bool success = await launcher.InitializeClient(progress, lblProg);
+                bool success = await launcher.InitializeClient(progress, statusProgress);
                 if (success)
                 {
                     StatusText.Text = gTextManager.Get(73);
